@@ -146,9 +146,7 @@ public class MeterOperation
     {
         // If the device is not locked by the current operation, skip it
         Guid operationID = GetOperationID(device);
-        // An empty ID means the record carries no parsable operation ID; such records are still
-        // unlocked.
-        if (operationID != Guid.Empty && operationID != ID)
+        if (operationID != ID)
             return;
 
         // Create new settings for unlocking the device

@@ -1,0 +1,7 @@
+namespace AlroLin.Model;
+
+public class Device
+{
+    public int ID { get; set; }
+    public string? ConnectionString { get; set; }
+}

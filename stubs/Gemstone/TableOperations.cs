@@ -1,0 +1,42 @@
+// Stand-in for Gemstone's TableOperations<T>: whole rows of the table named after T, each column set on the
+// property of T with its name.
+using System.Reflection;
+using Microsoft.Data.Sqlite;
+
+namespace Gemstone.Data.Model;
+
+public class TableOperations<T> where T : class, new()
+{
+    public TableOperations(AdoDataConnection connection)
+    {
+        Connection = connection;
+    }
+
+    public AdoDataConnection Connection { get; }
+
+    public IEnumerable<T?> QueryRecords(string orderByExpression, RecordRestriction restriction, int limit)
+    {
+        // The limit is the last parameter; SQLite reads a negative limit as none.
+        string sql = $"SELECT * FROM {typeof(T).Name} WHERE {restriction.FilterExpression} ORDER BY {orderByExpression} LIMIT {{{restriction.Parameters.Length}}}";
+        using SqliteCommand command = Connection.CreateCommand(sql, [.. restriction.Parameters, limit]);
+        using SqliteDataReader reader = command.ExecuteReader();
+        List<T?> records = new List<T?>();
+
+        while (reader.Read())
+        {
+            T record = new T();
+
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                PropertyInfo? property = typeof(T).GetProperty(reader.GetName(i), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+
+                if (property is not null && !reader.IsDBNull(i))
+                    property.SetValue(record, Convert.ChangeType(reader.GetValue(i), Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
+            }
+
+            records.Add(record);
+        }
+
+        return records;
+    }
+}
