@@ -22,13 +22,18 @@ public class TableOperations<T> where T : class, new()
         using SqliteDataReader reader = command.ExecuteReader();
         List<T?> records = new List<T?>();
 
+        // Each column's property is found once for the whole query, not again for every row.
+        PropertyInfo?[] properties = Enumerable.Range(0, reader.FieldCount)
+            .Select(i => typeof(T).GetProperty(reader.GetName(i), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase))
+            .ToArray();
+
         while (reader.Read())
         {
             T record = new T();
 
-            for (int i = 0; i < reader.FieldCount; i++)
+            for (int i = 0; i < properties.Length; i++)
             {
-                PropertyInfo? property = typeof(T).GetProperty(reader.GetName(i), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                PropertyInfo? property = properties[i];
 
                 if (property is not null && !reader.IsDBNull(i))
                     property.SetValue(record, Convert.ChangeType(reader.GetValue(i), Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
