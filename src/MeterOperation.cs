@@ -181,11 +181,7 @@ public class MeterOperation
 
     public static MeterOperation FromPollingOptions(PollingOptions pollingOptions)
     {
-        string meterHost = pollingOptions.MeterHost;
-        int analyzerID = pollingOptions.AnalyzerID;
-        double maxTransactionLockTimeout = pollingOptions.MaxTransactionLockTimeout;
-
-        return new MeterOperation(meterHost, analyzerID, maxTransactionLockTimeout);
+        return new MeterOperation(pollingOptions.MeterHost, pollingOptions.AnalyzerID, pollingOptions.MaxTransactionLockTimeout);
     }
 
     private static RelatedDevice[] QueryRelatedDevices(TableOperations<Device> deviceTable, string meterHost)
