@@ -186,14 +186,12 @@ public class MeterOperation
 
     private static RelatedDevice[] QueryRelatedDevices(TableOperations<Device> deviceTable, string meterHost)
     {
-        // Only ID is requested, but the ConnectionString filter and null check below still rely on
-        // that column being returned.
-        string limitedFields = nameof(Device.ID);
         string filterExpression = "%connectionHostName=" + meterHost + "%";
         RecordRestriction restriction = new RecordRestriction("ConnectionString LIKE {0}", filterExpression);
 
+        // Whole rows, ordered by ID, with no limit
         return deviceTable
-            .QueryRecords(limitedFields, restriction, -1)
+            .QueryRecords(nameof(Device.ID), restriction, -1)
             .Where(device => device?.ConnectionString is not null)
             .Select(device => new RelatedDevice(device!))
             .Where(device => device.Settings["connectionHostName"].Split('/')[0] == meterHost)
