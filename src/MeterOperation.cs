@@ -66,7 +66,7 @@ public class MeterOperation
 
             // If the lock operation somehow fails, remove any written polling
             // operation information and abort the polling operation
-            foreach (var device in devices)
+            foreach (RelatedDevice device in devices)
                 RemoveLock(deviceTable, device);
 
             return false;
