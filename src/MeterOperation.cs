@@ -131,8 +131,7 @@ public class MeterOperation
         settings[DownloadActiveKey] = true.ToString();
         settings[DownloadAnalyzerKey] = AnalyzerID.ToString();
         settings[DownloadOperationKey] = ID.ToString();
-        // Fixed invariant format with milliseconds so IsLocked can parse it back regardless of
-        // culture.
+        // Fixed format with milliseconds, which IsLocked parses back
         settings[DownloadStartTimeKey] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
         // A leftover end time from an earlier download would contradict the new active lock.
         settings.Remove(DownloadEndTimeKey);
