@@ -199,15 +199,13 @@ public class MeterOperation
 
     private static Guid GetOperationID(RelatedDevice device)
     {
-        string? operationID;
-
-        if (!device.Settings.TryGetValue(DownloadOperationKey, out operationID))
+        if (!device.Settings.TryGetValue(DownloadOperationKey, out string? operationID))
             return Guid.Empty;
 
-        if (!Guid.TryParse(operationID, out Guid testGuid))
+        if (!Guid.TryParse(operationID, out Guid parsedID))
             return Guid.Empty;
 
-        return testGuid;
+        return parsedID;
     }
 
     private static int UpdateConnectionString(TableOperations<Device> deviceTable, RelatedDevice device)
